@@ -19,7 +19,6 @@ public sealed class ActivationStore
 
     public void Save(DeviceActivation activation)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
         File.WriteAllText(_path, JsonSerializer.Serialize(activation, JsonOptions));
     }
 
