@@ -48,7 +48,8 @@ public sealed class XrayProcessService : IDisposable
         };
         DataReceivedEventHandler onLine = (_, line) =>
         {
-            if (line.Data is null)
+            // Once started, the output is still read, so that Xray never blocks on it, but not kept.
+            if (line.Data is null || started.Task.IsCompleted)
             {
                 return;
             }
