@@ -1,7 +1,3 @@
-using System;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace BrareRix.Models;
 
 public sealed record DeviceActivation(
