@@ -53,8 +53,8 @@ public sealed class FirebaseCallableException : Exception
     {
         "NOT_FOUND" => "License key was not found.",
         "ALREADY_EXISTS" => "License key is already activated on another device.",
-        "FAILED_PRECONDITION" when !string.IsNullOrWhiteSpace(Message) => Message!,
-        "PERMISSION_DENIED" when !string.IsNullOrWhiteSpace(Message) => Message!,
+        "FAILED_PRECONDITION" when !string.IsNullOrWhiteSpace(Message) => Message,
+        "PERMISSION_DENIED" when !string.IsNullOrWhiteSpace(Message) => Message,
         _ => fallback
     };
 
